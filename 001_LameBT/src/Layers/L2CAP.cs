@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using LameBT.Lips;
 using LameBT.Supports.BthConstants;
-using LameBT.Supports.BthEventDelegates;
+using static LameBT.Supports.BthEventDelegates;
 using System.Threading;
 
 namespace LameBT.Layers
@@ -97,12 +97,11 @@ namespace LameBT.Layers
 
         private TableItem LinkTableFindSourceCID(byte[] data, int start)
         {
-            int i = start;
             lock (LinkTable)
             {
                 return LinkTable.Find(delegate(TableItem item)
                 {
-                    return (data[i++] == item.SourceChannelID[0] && data[i] == item.SourceChannelID[1]);
+                    return (data[start] == item.SourceChannelID[0] && data[start + 1] == item.SourceChannelID[1]);
                 });
             }
         }

@@ -1676,11 +1676,13 @@ namespace LameBT.Layers
                                             //overflow data dorp
                                             Console.WriteLine(DateTime.Now.ToString() + " No empty room in RFCOMM buffer on " + btd.ToString());
                                         }
+                                        // One remote credit is used per data frame that carried a
+                                        // length, whether or not the frame fitted in the buffer. Recv
+                                        // and SendData grant more once this reaches zero. It is
+                                        // counted under the buffer lock, so a Recv that reads this
+                                        // frame's data also sees the credit gone.
+                                        item.RemoteCredits--;
                                     }//end lock
-                                    // One remote credit is used per data frame that carried a
-                                    // length, whether or not the frame fitted in the buffer. Recv
-                                    // and SendData grant more once this reaches zero.
-                                    item.RemoteCredits--;
 
                                 }//end if length >0 this frame need to be processed
 
@@ -1765,10 +1767,10 @@ namespace LameBT.Layers
                                             //overflow data dorp
                                             Console.WriteLine(DateTime.Now.ToString() + " No empty room in RFCOMM buffer on " + btd.ToString());
                                         }
+                                        // This keeps the same credit rule as a plain data frame: only
+                                        // frames with data use a credit.
+                                        item.RemoteCredits--;
                                     }//end lock
-                                    // This keeps the same credit rule as a plain data frame: only
-                                    // frames with data use a credit.
-                                    item.RemoteCredits--;
 
                                 }//end if length >0 
                             }//end item!=null
