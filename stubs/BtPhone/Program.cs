@@ -153,9 +153,9 @@ namespace BtPhone
                 if (chunk.Length == 2048)
                     Write(new byte[] { 1, 0, 3 });
             }
-            Console.WriteLine("received length: " + received.Length);
             if (received.Length == announced)
                 File.WriteAllBytes(outFile, received.ToArray());
+            Console.WriteLine("received length: " + received.Length);
         }
 
         static void Send(string inFile)
