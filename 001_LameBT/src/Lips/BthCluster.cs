@@ -13,8 +13,8 @@ namespace LameBT.Lips
         /// <summary>
         /// The setting: socket paths of the adaptors, separated by ':'
         /// </summary>
-        public const string AdaptorsVariable = "LAMEBT_ADAPTORS";
-        public const string DefaultAdaptor = "/tmp/bt-server-bredr";
+        private const string AdaptorsVariable = "LAMEBT_ADAPTORS";
+        private const string DefaultAdaptor = "/tmp/bt-server-bredr";
 
         private static ReadOnlyCollection<BthAdaptor> _InstalledBthAdaptors;
         private static object CreateLock = new object();

@@ -43,7 +43,7 @@ namespace LameBT.Supports
                 iSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                 iSocket.Connect(new UnixEndPoint(SocketPath));
             }
-            catch (Exception e)
+            catch (SocketException e)
             {
                 throw new BthException("Can not open the adaptor at " + SocketPath, e);
             }
