@@ -504,9 +504,10 @@ namespace LameBT.Layers
 				
 				case 0x0E:	// Command Complete
 				{
-					// Release CommandPackets Semaphore
+					// Release CommandPackets Semaphore: the command gives back its slot, as the
+					// count the controller reports is how many it takes now, not how many more
 					if (data[2]>0)
-						CommandPacketsCounter.Release(data[2]);
+						CommandPacketsCounter.Release(1);
 
 					
 					// report any caused errors
@@ -614,9 +615,9 @@ namespace LameBT.Layers
 						}
 					}
 
-					// Release CommandPackets Semaphore
+					// Release CommandPackets Semaphore, one slot as in Command Complete
 					if (data[3]>0)
-						CommandPacketsCounter.Release(data[3]);
+						CommandPacketsCounter.Release(1);
 
 					break;
 				}
@@ -722,14 +723,7 @@ namespace LameBT.Layers
 			tmp[1]=connectionHandle[1];
 			tmp[2]=reason;
 
-			// Delete item from the link table
-			TableItem title=LinkTableFindConnectionHandle(connectionHandle,0);
-			if (title!=null)
-			{
-				lock (LinkTable)
-					LinkTable.Remove(title);
-			}
-
+			// The item leaves the link table on Disconnection Complete, which reports it
 			int result=HciCommand(0x0006,0x01,tmp);
 			return result;
 		}
@@ -778,7 +772,7 @@ namespace LameBT.Layers
 			tmp[9]=btd.ClockOffset[1];
 			
 			// If Clock Offset is valid
-			if (btd.ClockOffset[0]!=0 && btd.ClockOffset[1]!=0)
+			if (btd.ClockOffset[0]!=0 || btd.ClockOffset[1]!=0)
 			{
 				tmp[9]|=0x80;
 			}

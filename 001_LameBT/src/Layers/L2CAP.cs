@@ -131,8 +131,8 @@ namespace LameBT.Layers
                 ItemCount = 0;
                 lock (LinkTable)
                 {
-                    LinkTable.Remove(excludeItem);
-                    SourceChannelIdPool.Push((ushort)(excludeItem.SourceChannelID[0] | (excludeItem.SourceChannelID[1] << 8)));//Recyle SourceChannelID
+                    if (LinkTable.Remove(excludeItem))//Recyle SourceChannelID once, unless the item already left the table and gave it back
+                        SourceChannelIdPool.Push((ushort)(excludeItem.SourceChannelID[0] | (excludeItem.SourceChannelID[1] << 8)));
                     foreach (TableItem item in LinkTable)
                     {
                         if (item.ConnectionHandle[0] == connectionHandle[0] && item.ConnectionHandle[1] == connectionHandle[1])
@@ -176,7 +176,7 @@ namespace LameBT.Layers
                                         SourceChannelIdHat++;
                                         if (SourceChannelIdHat == 0)
                                         {
-                                            SourceChannelIdHat = 0x0005;
+                                            SourceChannelIdHat = 0x0040;
                                         }
                                     }
                                     else
@@ -243,7 +243,8 @@ namespace LameBT.Layers
 
                                     for (int i = 8; i < data.Length; )
                                     {
-                                        if (data[i++] == (byte)L2capOption.Mtu)
+                                        byte type = data[i++];
+                                        if (type == (byte)L2capOption.Mtu)
                                         {
                                             i++;
                                             item.MTU[0] = data[i++];
@@ -251,17 +252,21 @@ namespace LameBT.Layers
                                         }
                                         else
                                         {
-                                            if (data[i++] == (byte)L2capOption.FlushTimeout)
+                                            if (type == (byte)L2capOption.FlushTimeout)
                                             {
                                                 i += 3;
                                             }
-                                            if (data[i++] == (byte)L2capOption.QosFlowSpecifications)
+                                            else if (type == (byte)L2capOption.QosFlowSpecifications)
                                             {
                                                 i += 23;
                                             }
-                                            if (data[i++] == (byte)L2capOption.RetransmissionFlowControlMode)
+                                            else if (type == (byte)L2capOption.RetransmissionFlowControlMode)
                                             {
                                                 i += 10;
+                                            }
+                                            else
+                                            {
+                                                i += 1 + data[i];//other options: length, then value
                                             }
                                         }
                                     }
@@ -456,12 +461,12 @@ namespace LameBT.Layers
                                 disconnectResponseOnA[0] = ((byte)(9 - 1)); disconnectResponseOnA[1] = 0;//Length
                                 disconnectResponseOnA[2] = (byte)0x01; disconnectResponseOnA[3] = 0;//Destinationchannelid Signaling
                                 disconnectResponseOnA[4] = (byte)0x07;//Code
-                                disconnectResponseOnA[5] = data[5];//Identifier
+                                disconnectResponseOnA[5] = data[1];//Identifier
                                 disconnectResponseOnA[6] = ((byte)0x04); disconnectResponseOnA[7] = 0;//Length
-                                disconnectResponseOnA[8] = item.DestinationChannelID[0];
-                                disconnectResponseOnA[9] = item.DestinationChannelID[1];
-                                disconnectResponseOnA[10] = item.SourceChannelID[0];
-                                disconnectResponseOnA[11] = item.SourceChannelID[1];
+                                disconnectResponseOnA[8] = item.SourceChannelID[0];//Destination CID of the request: this side's
+                                disconnectResponseOnA[9] = item.SourceChannelID[1];
+                                disconnectResponseOnA[10] = item.DestinationChannelID[0];//Source CID of the request: the remote's
+                                disconnectResponseOnA[11] = item.DestinationChannelID[1];
                                 iHCI.SendAclData(item.ConnectionHandle, 0x0, disconnectResponseOnA);
 
                                 lock (LinkTable)
@@ -515,12 +520,12 @@ namespace LameBT.Layers
                                 disconnectResponseOnB[0] = ((byte)(9 - 1)); disconnectResponseOnB[1] = 0;//Length
                                 disconnectResponseOnB[2] = (byte)0x01; disconnectResponseOnB[3] = 0;//Destinationchannelid Signaling
                                 disconnectResponseOnB[4] = (byte)0x07;//Code
-                                disconnectResponseOnB[5] = data[5];//Identifier
+                                disconnectResponseOnB[5] = data[1];//Identifier
                                 disconnectResponseOnB[6] = ((byte)0x04); disconnectResponseOnB[7] = 0;//Length
-                                disconnectResponseOnB[8] = item.DestinationChannelID[0];
-                                disconnectResponseOnB[9] = item.DestinationChannelID[1];
-                                disconnectResponseOnB[10] = item.SourceChannelID[0];
-                                disconnectResponseOnB[11] = item.SourceChannelID[1];
+                                disconnectResponseOnB[8] = item.SourceChannelID[0];//Destination CID of the request: this side's
+                                disconnectResponseOnB[9] = item.SourceChannelID[1];
+                                disconnectResponseOnB[10] = item.DestinationChannelID[0];//Source CID of the request: the remote's
+                                disconnectResponseOnB[11] = item.DestinationChannelID[1];
                                 iHCI.SendAclData(item.ConnectionHandle, 0x0, disconnectResponseOnB);
 
                                 lock (LinkTable)
@@ -748,7 +753,7 @@ namespace LameBT.Layers
                     }
                     break;
                 case 0x06:
-                    item = LinkTableFindSourceCID(data, 6);
+                    item = LinkTableFindSourceCID(data, 4);
                     if (item != null)
                     {
                         StateMachine(item, L2capEvent.L2CAP_DisconnectReq, data);

@@ -88,7 +88,7 @@ namespace LameBT.Layers
             public byte ReceivingTimeoutFlag = 0;
             public ManualResetEvent WaitForData = new ManualResetEvent(false);
             public RfcommState CurrentState = RfcommState.CLOSED;
-            public byte LifeCounter = 5;
+            public int LifeCounter = 5;
 
             private bool isDisposed;
             #region IDisposable Members
@@ -410,9 +410,7 @@ namespace LameBT.Layers
                                 item.CurrentState = RfcommState.CLOSED;
                                 send = new byte[4];
                                 payload = new byte[3];
-                                // The address used here is channel 0, not this channel's address
-                                // as in the OPEN case.
-                                payload[0] = 0x03;
+                                payload[0] = (byte)((item.ChannelNumber << 3) | 0x03);
                                 payload[1] = 0x73;
                                 payload[2] = 0x01;
                                 send[3] = FCS(payload);
@@ -955,7 +953,7 @@ namespace LameBT.Layers
             int usercount = 0;
             lock (UserChannelTable)
             {
-                foreach (UserChannelItem item in UserChannelTable)
+                foreach (UserChannelItem item in UserChannelTable.ToArray())
                 {
                     if (item.SourceChannelID[0] == sourceChannelID[0] && item.SourceChannelID[1] == sourceChannelID[1])
                     {
@@ -1028,6 +1026,7 @@ namespace LameBT.Layers
                 int result = iL2CAP.Connect(btd, new byte[2] { 0x03, 0x00 }, out newitem.SourceChannelID, out newitem.DestinationChannelID);
                 if (result < 0)
                 {
+                    newitem.Dispose();
                     return result;
                 }
                 ccitem = new ControlChannelItem();
@@ -1178,9 +1177,12 @@ namespace LameBT.Layers
                                 credits = 0;
                             }
                         }
+                        // Integer division rounds down, so 665 or fewer free bytes grant nothing.
+                        // The count is checked again and the grant counted under the buffer lock,
+                        // as Recv and the receive handler change it too.
+                        credits = (item.RemoteCredits <= 0) ? credits / MaximumFrameSize : 0;
+                        item.RemoteCredits += credits;
                     }
-                    // Integer division rounds down, so 665 or fewer free bytes grant nothing.
-                    credits = credits / MaximumFrameSize;
                 }//end if(item.RemoteCredits <= 0)
 
 
@@ -1190,7 +1192,6 @@ namespace LameBT.Layers
                 // an extra credit byte. Otherwise a plain 0xEF frame is sent.
                 if (credits > 0)
                 {
-                    item.RemoteCredits += credits;
                     payload[1] = 0xFF;
                     byte[] sendmessage;
                     // Lengths below 127 fit a single length byte, (len << 1) | 1, where the low
@@ -1406,16 +1407,16 @@ namespace LameBT.Layers
                     }
 
                     // The number of whole 666-byte frames the free space can hold, offered to the
-                    // remote side as new credits.
-                    credits = surplus / MaximumFrameSize;
+                    // remote side as new credits. They are granted only once the remote side has
+                    // run out, so one grant is not stacked on top of another, and counted under
+                    // the lock, as SendData and the receive handler change the count too.
+                    credits = (item.RemoteCredits <= 0) ? surplus / MaximumFrameSize : 0;
+                    item.RemoteCredits += credits;
                 }//end lock item.buffer
 
-                // Credits are sent here only once the remote side has run out, so one grant is not
-                // stacked on top of another.
-                if (item.RemoteCredits <= 0 && credits > 0)
+                if (credits > 0)
                 {
                     this.SendCredits(item.btd, item.ChannelNumber, credits);
-                    item.RemoteCredits += credits;
                 }
             }
             else

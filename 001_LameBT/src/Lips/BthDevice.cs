@@ -81,7 +81,7 @@ namespace LameBT.Lips
         /// </summary>
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return this == (obj as BthDevice);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace LameBT.Lips
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return BitConverter.ToInt32(_Address, 0);
         }
     }
 }

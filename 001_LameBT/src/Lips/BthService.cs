@@ -91,7 +91,7 @@ namespace LameBT.Lips
         /// </summary>
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return this == (obj as BthService);
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace LameBT.Lips
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return BitConverter.ToInt32(GUID, 0) ^ BitConverter.ToInt32(GUID, 12);
         }
     }
 }
