@@ -40,7 +40,11 @@ namespace TestFileFromWM
             {
                 Console.WriteLine("Connected.");
                 byte[] temp = new byte[5];
-                if (BthAdaptorList[0].Recv(bd[m], service, temp, 0, temp.Length) < 0)
+                // Recv may return fewer bytes than asked, so the header is read until all 5 came.
+                int got = 0, n0 = 0;
+                while (got < temp.Length && (n0 = BthAdaptorList[0].Recv(bd[m], service, temp, got, temp.Length - got)) > 0)
+                    got += n0;
+                if (got < temp.Length)
                 {
                     Console.WriteLine("Error when receiving.");
                     Console.Write("Press any key to exit...");
@@ -85,9 +89,12 @@ namespace TestFileFromWM
                         {
                             // Each chunk starts with a 2-byte big-endian length read into the
                             // start of temp, reusing the header buffer; the header is no longer
-                            // needed here.
-                            int n = BthAdaptorList[0].Recv(bd[m], service, temp, 0, 2);
-                            if (n < 0)
+                            // needed here. Both bytes are read, also when they come apart.
+                            int n = 0;
+                            got = 0;
+                            while (got < 2 && (n = BthAdaptorList[0].Recv(bd[m], service, temp, got, 2 - got)) > 0)
+                                got += n;
+                            if (got < 2)
                             {
                                 Console.WriteLine("Error when receving: " + n);
                                 Console.Write("Press any key to exit...");

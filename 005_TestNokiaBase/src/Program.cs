@@ -50,14 +50,12 @@ namespace TestNokiaBase
             //Connected, send loop
             Console.WriteLine("Connected.");
             Byte[] rec = new byte[35];
-            // Recv returns the byte count, but the offset always advances by the full 35, so a
-            // short read still counts as a whole block; only a result of zero or less ends the
-            // loop.
-            for (Int32 ret = 0; BthAdaptorList[0].Recv(DevList[ChooseNo], service, rec, ret, 35) > 0; )
+            // Recv returns the byte count and the offset advances by it, so a short read is
+            // completed by the next ones; only a result of zero or less ends the loop.
+            for (Int32 ret = 0, n; (n = BthAdaptorList[0].Recv(DevList[ChooseNo], service, rec, ret, rec.Length - ret)) > 0; )
             {
-                ret += 35;
-                // Because each receive asks for 35 bytes into a 35-byte buffer, this holds after
-                // every successful receive, so each block is echoed at once.
+                ret += n;
+                // A whole block of 35 bytes came, so it is echoed.
                 if (ret == rec.Length)
                 {
                     ret = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using LameBT.Lips;
 
 namespace TestNokiaDuplex
@@ -67,15 +68,16 @@ namespace TestNokiaDuplex
                 Console.WriteLine("A connected.");
                 ic1Ready = true;
                 byte[] b = new byte[32];
+                int n;
                 // The loop ends when Recv returns zero or less, and that falls through to the
-                // receive error message. Each block received is sent back to the same device over
-                // the same service.
-                while (bAry[0].Recv(dAry[ic1], bs, b, 0, b.Length) > 0)
+                // receive error message. Each block received, as many bytes as came, is sent back
+                // to the same device over the same service.
+                while ((n = bAry[0].Recv(dAry[ic1], bs, b, 0, b.Length)) > 0)
                 {
                     if (ic1Ready)
                     {
                         Console.Write("A");
-                        if (bAry[0].Send(dAry[ic1], bs, b) < 0)
+                        if (bAry[0].Send(dAry[ic1], bs, b.Take(n).ToArray()) < 0)
                         {
                             Console.WriteLine("Send Error, Press any key to exit...");
                             Console.ReadKey();
@@ -111,12 +113,13 @@ namespace TestNokiaDuplex
                 Console.WriteLine("B connected.");
                 ic2Ready = true;
                 byte[] b = new byte[32];
-                while (bAry[1].Recv(dAry[ic2], bs, b, 0, b.Length) > 0)
+                int n;
+                while ((n = bAry[1].Recv(dAry[ic2], bs, b, 0, b.Length)) > 0)
                 {
                     if (ic2Ready)
                     {
                         Console.Write("B");
-                        if (bAry[1].Send(dAry[ic2], bs, b) < 0)
+                        if (bAry[1].Send(dAry[ic2], bs, b.Take(n).ToArray()) < 0)
                         {
                             Console.WriteLine("Send Error, Press any key to exit...");
                             Console.ReadKey();

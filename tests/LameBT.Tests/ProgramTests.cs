@@ -152,6 +152,8 @@ namespace LameBT.Tests
                     program.Choose(address);
                     phone.WaitFor("received length: " + talk.Length);
                     Assert.Equal(talk, File.ReadAllBytes(Path.Combine(folder, "out.bin")));
+                    // the phone hung up: the relay stops its RTP thread too and ends
+                    program.WaitForExit();
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace MyRtpDll
             return NativeMethods.addDestination(myRtp, ip, destPort);
         }
 
-        public int SendData(IntPtr myRtp, byte[] data, long length)
+        public int SendData(IntPtr myRtp, byte[] data, int length)
         {
             return NativeMethods.sendData(myRtp, data, length);
         }

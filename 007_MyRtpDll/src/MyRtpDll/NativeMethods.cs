@@ -30,7 +30,7 @@ namespace MyRtpDll
         internal static extern uint receiveData(IntPtr myRtp, byte[] data);
 
         [DllImport("MyRtpDllForDotNet.dll", EntryPoint = "_sendData@12")]
-        internal static extern int sendData(IntPtr myRtp, byte[] data, Int64 length);
+        internal static extern int sendData(IntPtr myRtp, byte[] data, int length);
 
         [DllImport("MyRtpDllForDotNet.dll", EntryPoint = "_destroyMyRtp@4")]
         internal static extern void destroyMyRtp(IntPtr myRtp);

@@ -92,7 +92,7 @@ int addDestination(void *session, const char *ip, unsigned short port)
 	return 0;
 }
 
-int sendData(void *session, const unsigned char *data, long long length)
+int sendData(void *session, const unsigned char *data, int length)
 {
 	struct myrtp *rtp = session;
 	unsigned char *packet;

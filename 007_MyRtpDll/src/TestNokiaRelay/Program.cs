@@ -54,7 +54,7 @@ namespace TestNokiaRelay
             ic = Convert.ToInt32(Console.ReadLine());
             Console.WriteLine("Connecting...");
 
-            if (BthAdaptorList[0].Connect(BthDeivceList[ic], bts) < 0)
+            if (ic < 0 || ic >= BthDeivceList.Count || BthAdaptorList[0].Connect(BthDeivceList[ic], bts) < 0)
             {
                 Console.WriteLine("Error, Press any key to exit...");
                 Console.ReadKey();
@@ -67,12 +67,14 @@ namespace TestNokiaRelay
             Console.WriteLine("Please start BTTalk in 10 seconds.");
 
             byte[] RecvData = new byte[BufferSize];
-            while (BthAdaptorList[0].Recv(BthDeivceList[ic], bts, RecvData, 0, RecvData.Length)
+            int n;
+            while ((n = BthAdaptorList[0].Recv(BthDeivceList[ic], bts, RecvData, 0, RecvData.Length))
                 != -2)
             {
                 Console.Write(".");
-                rtp.SendData(provRtp, RecvData, RecvData.Length);
+                rtp.SendData(provRtp, RecvData, n);
             }
+            EndThread = true;
         }
 
 

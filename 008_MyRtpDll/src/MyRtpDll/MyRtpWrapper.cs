@@ -19,7 +19,7 @@ namespace MyRtpDll
             return NativeMethods.addDestination(myRtp, ip, destPort);
         }
 
-        public int SendData(IntPtr myRtp, byte[] data, long length)
+        public int SendData(IntPtr myRtp, byte[] data, int length)
         {
             return NativeMethods.sendData(myRtp, data, length);
         }
@@ -66,7 +66,7 @@ namespace MyRtpDll
         [DllImport("MyRtpDllForDotNet.dll", EntryPoint = "_addDestination@12",CharSet = CharSet.Ansi)]
         internal static extern int addDestination(IntPtr myRtp, string ip, UInt16 destPort);
         [DllImport("MyRtpDllForDotNet.dll", EntryPoint = "_sendData@12")]
-        internal static extern int sendData(IntPtr myRtp, byte[] data, long length);
+        internal static extern int sendData(IntPtr myRtp, byte[] data, int length);
 
         [DllImport("MyRtpDllForDotNet.dll", EntryPoint = "_beginDataAccess@4")]
         internal static extern int beginDataAccess(IntPtr myRtp);
