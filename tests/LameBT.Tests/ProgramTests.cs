@@ -27,7 +27,7 @@ namespace LameBT.Tests
             string folder = Running.NewFolder();
             string address;
             using (var phone = Running.Phone("recv out.bin", folder, out address))
-            using (var program = new Running(Running.Exe("002_Test/src", "Test"), "", folder))
+            using (var program = new Running(Running.Exe("Test", "Test"), "", folder))
             {
                 program.Choose(address);
                 program.WaitForExit();
@@ -44,7 +44,7 @@ namespace LameBT.Tests
             File.WriteAllBytes(Path.Combine(folder, "in.bin"), file);
             string address;
             using (var phone = Running.Phone("send in.bin", folder, out address))
-            using (var program = new Running(Running.Exe("003_TestFileFromWM/src", "TestFileFromWM"), "", folder))
+            using (var program = new Running(Running.Exe("TestFileFromWM", "TestFileFromWM"), "", folder))
             {
                 program.Choose(address);
                 program.WaitFor("Finished.");
@@ -61,7 +61,7 @@ namespace LameBT.Tests
             File.WriteAllBytes(Path.Combine(folder, "test.jpg"), file);
             string address;
             using (var phone = Running.Phone("recv out.bin", folder, out address))
-            using (var program = new Running(Running.Exe("004_TestFileToWM/src", "TestFileToWM"), "", folder))
+            using (var program = new Running(Running.Exe("TestFileToWM", "TestFileToWM"), "", folder))
             {
                 program.Choose(address);
                 program.WaitFor("OK.");
@@ -78,7 +78,7 @@ namespace LameBT.Tests
             File.WriteAllBytes(Path.Combine(folder, "in.bin"), talk);
             string address;
             using (var phone = Running.Phone("talk in.bin out.bin 35", folder, out address))
-            using (var program = new Running(Running.Exe("005_TestNokiaBase/src", "TestNokiaBase"), "", folder))
+            using (var program = new Running(Running.Exe("TestNokiaBase", "TestNokiaBase"), "", folder))
             {
                 program.Choose(address);
                 program.WaitFor("Receive error.");
@@ -98,7 +98,7 @@ namespace LameBT.Tests
             string addressA, addressB;
             using (var phoneA = Running.Phone("talk in.bin out.bin 32", folder, out addressA))
             using (var phoneB = Running.Phone("talk in.bin out.bin 32", folderB, out addressB))
-            using (var program = new Running(Running.Exe("006_TestNokiaDuplex/src", "TestNokiaDuplex"), "", folder,
+            using (var program = new Running(Running.Exe("TestNokiaDuplex", "TestNokiaDuplex"), "", folder,
                                              Btvirt.Socket + ":" + Btvirt.Socket))
             {
                 program.Choose(addressA, "Choose device A");
@@ -143,7 +143,7 @@ namespace LameBT.Tests
                 echo.Start();
                 string address;
                 using (var phone = Running.Phone("talk in.bin out.bin 32", folder, out address))
-                using (var program = new Running(Running.Exe("007_MyRtpDll/src/TestNokiaRelay", "TestNokiaRelay"), "", folder))
+                using (var program = new Running(Running.Exe("TestNokiaRelay", "TestNokiaRelay"), "", folder))
                 {
                     program.WaitFor("local RTP port");
                     program.Input(receivePort.ToString());
@@ -161,7 +161,7 @@ namespace LameBT.Tests
         [Fact]
         public void TestRtpServer_ReceivesEachCounterItSends()
         {
-            using (var program = new Running(Running.Exe("008_MyRtpDll/src/TestRtpServer", "TestRtpServer"), "", Running.NewFolder()))
+            using (var program = new Running(Running.Exe("TestRtpServer", "TestRtpServer"), "", Running.NewFolder()))
             {
                 program.WaitFor(line => line == "3", 10000);
                 Thread.Sleep(300);
@@ -176,7 +176,7 @@ namespace LameBT.Tests
             string folder = Running.NewFolder();
             string address;
             using (var phone = Running.Phone("recv out.bin", folder, out address))
-            using (var program = new Running(Running.Exe("005_TestNokiaBase/src", "TestNokiaBase"), "", folder))
+            using (var program = new Running(Running.Exe("TestNokiaBase", "TestNokiaBase"), "", folder))
             {
                 program.Choose(address);
                 program.WaitFor("Error, Press any key to exit...");
@@ -188,7 +188,7 @@ namespace LameBT.Tests
         public void TestNokiaRelay_WithoutAdaptor_SaysSo()
         {
             string folder = Running.NewFolder();
-            using (var program = new Running(Running.Exe("007_MyRtpDll/src/TestNokiaRelay", "TestNokiaRelay"), "", folder,
+            using (var program = new Running(Running.Exe("TestNokiaRelay", "TestNokiaRelay"), "", folder,
                                              Path.Combine(folder, "no-adaptor")))
             {
                 program.Input("7010");
