@@ -68,13 +68,13 @@ namespace TestFileFromWM
                     {
                         // Header is 5 bytes; byte 0 is not read, bytes 1-4 hold the length
                         // big-endian, e.g. 00 00 12 34 gives 4660.
-                        int temp2 = (temp[1]<<24) | (temp[2]<<16) | (temp[3]<<8) | temp[4];
-                        Console.WriteLine("File length: " + temp2);
+                        int fileLength = (temp[1]<<24) | (temp[2]<<16) | (temp[3]<<8) | temp[4];
+                        Console.WriteLine("File length: " + fileLength);
                         // A set top bit in temp[1] makes the shifted value negative, so this check
                         // stops new byte[] from throwing on a negative size.
-                        if (temp2 < 0)
+                        if (fileLength < 0)
                         {
-                            Console.WriteLine("Invalid file length: " + temp2);
+                            Console.WriteLine("Invalid file length: " + fileLength);
                             Console.Write("Press any key to exit...");
                             Console.ReadKey();
                             BthAdaptorList[0].Disconnect(bd[m], service);
@@ -82,10 +82,10 @@ namespace TestFileFromWM
                             return;
                         }
                         int sum = 0;
-                        byte[] file = new byte[temp2];
+                        byte[] file = new byte[fileLength];
                         // The timestamps before and after the loop bracket the transfer time.
                         Console.WriteLine(DateTime.Now);
-                        while (sum < temp2)
+                        while (sum < fileLength)
                         {
                             // Each chunk starts with a 2-byte big-endian length read into the
                             // start of temp, reusing the header buffer; the header is no longer
@@ -104,27 +104,27 @@ namespace TestFileFromWM
                                 return;
                             }
                             // Chunk length ranges 0 to 65535; e.g. 01 F4 gives 500.
-                            int n2 = (temp[0] << 8) | temp[1];
+                            int chunkLength = (temp[0] << 8) | temp[1];
                             // A chunk longer than the bytes still expected would write past the
                             // end of file.
-                            if (n2 > temp2 - sum)
+                            if (chunkLength > fileLength - sum)
                             {
-                                Console.WriteLine("Invalid chunk length: " + n2);
+                                Console.WriteLine("Invalid chunk length: " + chunkLength);
                                 Console.Write("Press any key to exit...");
                                 Console.ReadKey();
                                 BthAdaptorList[0].Disconnect(bd[m], service);
                                 BthAdaptorList[0].Close();
                                 return;
                             }
-                            int n3 = 0;
+                            int chunkReceived = 0;
                             // Recv may return fewer bytes than asked, so the loop keeps reading
-                            // until the whole chunk of n2 bytes has arrived, writing each part
+                            // until the whole chunk of chunkLength bytes has arrived, writing each part
                             // after the previous one.
                             do
                             {
-                                int n1 = BthAdaptorList[0].Recv(bd[m], service, file, sum + n3, n2 - n3);
+                                int n1 = BthAdaptorList[0].Recv(bd[m], service, file, sum + chunkReceived, chunkLength - chunkReceived);
                                 // Zero is treated as failure as well as negative, since a
-                                // zero-byte read would leave n3 unchanged and loop forever.
+                                // zero-byte read would leave chunkReceived unchanged and loop forever.
                                 if (n1 <= 0)
                                 {
                                     Console.WriteLine("Error when receving: " + n1);
@@ -134,9 +134,9 @@ namespace TestFileFromWM
                                     BthAdaptorList[0].Close();
                                     return;
                                 }
-                                n3 += n1;
-                            } while (n3 < n2);
-                            sum += n2;
+                                chunkReceived += n1;
+                            } while (chunkReceived < chunkLength);
+                            sum += chunkLength;
                         }
                         Console.WriteLine(DateTime.Now);
                         FileStream fs = new FileStream("test.jpg", FileMode.Create);

@@ -9,7 +9,7 @@ namespace TestNokiaRelay
     {
         const int BufferSize = 32;
         static System.Collections.ObjectModel.ReadOnlyCollection<BthAdaptor> BthAdaptorList;
-        static System.Collections.ObjectModel.ReadOnlyCollection<BthDevice> BthDeivceList;
+        static System.Collections.ObjectModel.ReadOnlyCollection<BthDevice> BthDeviceList;
         static ushort SendPort;
         static ushort RecvPort;
 
@@ -40,8 +40,8 @@ namespace TestNokiaRelay
             }
 
             Console.WriteLine("Searching bluetooth device...");
-            BthDeivceList = BthAdaptorList[0].DiscoverDevices();
-            foreach (var i in BthDeivceList)
+            BthDeviceList = BthAdaptorList[0].DiscoverDevices();
+            foreach (var i in BthDeviceList)
             {
                 for (int j = 5; j >= 0; j--)
                 {
@@ -54,7 +54,7 @@ namespace TestNokiaRelay
             ic = Convert.ToInt32(Console.ReadLine());
             Console.WriteLine("Connecting...");
 
-            if (ic < 0 || ic >= BthDeivceList.Count || BthAdaptorList[0].Connect(BthDeivceList[ic], bts) < 0)
+            if (ic < 0 || ic >= BthDeviceList.Count || BthAdaptorList[0].Connect(BthDeviceList[ic], bts) < 0)
             {
                 Console.WriteLine("Error, Press any key to exit...");
                 Console.ReadKey();
@@ -68,7 +68,7 @@ namespace TestNokiaRelay
 
             byte[] RecvData = new byte[BufferSize];
             int n;
-            while ((n = BthAdaptorList[0].Recv(BthDeivceList[ic], bts, RecvData, 0, RecvData.Length))
+            while ((n = BthAdaptorList[0].Recv(BthDeviceList[ic], bts, RecvData, 0, RecvData.Length))
                 != -2)
             {
                 Console.Write(".");
@@ -100,7 +100,7 @@ namespace TestNokiaRelay
                         {
                             if(BthReady){
                                 Console.Write("-");
-                                if (BthAdaptorList[0].Send(BthDeivceList[ic], bts, Data) == -200)
+                                if (BthAdaptorList[0].Send(BthDeviceList[ic], bts, Data) == -200)
                                 {
                                     Console.WriteLine("Send Error, Press any key to exit...");
                                     Console.ReadKey();

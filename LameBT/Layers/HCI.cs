@@ -170,8 +170,8 @@ namespace LameBT.Layers
 
 		public byte[] GetConnectionHandle(BthDevice btd)
 		{
-			TableItem title=LinkTableFindAddress(btd.Address,0);
-			if (title!=null) return title.ConnectionHandle; else return null;
+			TableItem item=LinkTableFindAddress(btd.Address,0);
+			if (item!=null) return item.ConnectionHandle; else return null;
 		}
 
 		public int SendAclData(byte[] connectionHandle, byte broadcastFlag, byte[] data)
@@ -191,8 +191,8 @@ namespace LameBT.Layers
 			if (HC_ACL_Data_Packet_Length==0 || HC_Total_Num_ACL_Data_Packets==0)
 				return -5;
 
-			TableItem title=LinkTableFindConnectionHandle(connectionHandle,0);
-			if (title==null)
+			TableItem item=LinkTableFindConnectionHandle(connectionHandle,0);
+			if (item==null)
 				return -11;
 			
 			int index=0;
@@ -349,8 +349,8 @@ namespace LameBT.Layers
 				return;
 
 			byte[] ch=new byte[]{data[0], (byte)(data[1]&0x0f)};
-			TableItem title=LinkTableFindConnectionHandle(ch,0);
-			if (title==null)
+			TableItem item=LinkTableFindConnectionHandle(ch,0);
+			if (item==null)
 				return;
 
 			int hciLength=data[2]+(data[3]<<8);
@@ -361,7 +361,7 @@ namespace LameBT.Layers
 			case 0x20:	// begin Fragment
 				if (hciLength<2)
 				{
-					title.L2capReassemblePacket=null;
+					item.L2capReassemblePacket=null;
 					break;
 				}
 				int l2capLength=data[4]+(data[5]<<8);
@@ -370,31 +370,31 @@ namespace LameBT.Layers
 					byte[] tempData=new byte[data[2]+(data[3]<<8)];
 					for (int i=0;i<tempData.Length;i++)
 						tempData[i]=data[4+i];
-					OnL2capDataReceived(title.btd,ch,tempData);
+					OnL2capDataReceived(item.btd,ch,tempData);
 				}
 				else
 				{	// tempData reassembling
 					if (hciLength>l2capLength+4)
 					{
-						title.L2capReassemblePacket=null;
+						item.L2capReassemblePacket=null;
 						break;
 					}
-					title.L2capReassemblePacket=new byte[l2capLength+4];   //include length, CID (4-octet)
+					item.L2capReassemblePacket=new byte[l2capLength+4];   //include length, CID (4-octet)
 					for (int i=0;i<hciLength;i++)
-						title.L2capReassemblePacket[i]=data[i+4];
-					title.L2capReassemblePointer=(short)hciLength;
+						item.L2capReassemblePacket[i]=data[i+4];
+					item.L2capReassemblePointer=(short)hciLength;
 				}
 				break;
 				
 			case 0x10:	// continuing Fragment
-				if ((title.L2capReassemblePacket != null) && 
-				    title.L2capReassemblePacket.Length-title.L2capReassemblePointer >= hciLength)
+				if ((item.L2capReassemblePacket != null) && 
+				    item.L2capReassemblePacket.Length-item.L2capReassemblePointer >= hciLength)
 				{
 					for (int i=0;i<hciLength;i++)
-						title.L2capReassemblePacket[title.L2capReassemblePointer++]=data[i+4];
-					if (title.L2capReassemblePointer==title.L2capReassemblePacket.Length)
+						item.L2capReassemblePacket[item.L2capReassemblePointer++]=data[i+4];
+					if (item.L2capReassemblePointer==item.L2capReassemblePacket.Length)
 					{
-						OnL2capDataReceived(title.btd,ch,title.L2capReassemblePacket);
+						OnL2capDataReceived(item.btd,ch,item.L2capReassemblePacket);
 					}
 				}
 				break;
@@ -432,25 +432,25 @@ namespace LameBT.Layers
 					}
 					else
 					{
-						TableItem title=new TableItem();
+						TableItem item=new TableItem();
 						
 						// Generate BthDevice class
-						title.btd=new BthDevice(data,5);
+						item.btd=new BthDevice(data,5);
 						
 						// Generate connection handle
-						title.ConnectionHandle[0]=data[3];
-						title.ConnectionHandle[1]=data[4];
+						item.ConnectionHandle[0]=data[3];
+						item.ConnectionHandle[1]=data[4];
 						
 						// Link type
-						title.LinkType=data[11];
-						title.EncryptionEnabled=data[12];
+						item.LinkType=data[11];
+						item.EncryptionEnabled=data[12];
 
 						// Add item to the link table
 						lock (LinkTable)
-							LinkTable.Add(title);
+							LinkTable.Add(item);
 
 						// raise Connetion complete event handler
-						OnConnectionComplete(title.btd,title.ConnectionHandle,title.LinkType);
+						OnConnectionComplete(item.btd,item.ConnectionHandle,item.LinkType);
 						
 						}
 					
@@ -548,17 +548,17 @@ namespace LameBT.Layers
 					// Read Automatic flush timeout
 					if (data[3]==0x27 && data[4]==0x0c)
 					{
-						TableItem title=LinkTableFindConnectionHandle(data,6);
-						if (title!=null)
-							title.AutomaticFlushTimeout=(UInt16)(data[8]+(data[9]<<8));
+						TableItem item=LinkTableFindConnectionHandle(data,6);
+						if (item!=null)
+							item.AutomaticFlushTimeout=(UInt16)(data[8]+(data[9]<<8));
 					}
 					
 					// Read Link Supervision timeout
 					if (data[3]==0x36 && data[4]==0x0c)
 					{
-						TableItem title=LinkTableFindConnectionHandle(data,6);
-						if (title!=null)
-							title.LinkSupervisionTimeout=(UInt16)(data[8]+(data[9]<<8));
+						TableItem item=LinkTableFindConnectionHandle(data,6);
+						if (item!=null)
+							item.LinkSupervisionTimeout=(UInt16)(data[8]+(data[9]<<8));
 					}
 					
 					// Read Local Version Information
@@ -628,9 +628,9 @@ namespace LameBT.Layers
 						OnHciCommandError("Connection Packet Type", data[2]);
 					else
 					{
-						TableItem title=LinkTableFindConnectionHandle(data,3);
-						if (title!=null)
-							title.PacketType=(UInt16)(data[5]+(data[6]<<8));
+						TableItem item=LinkTableFindConnectionHandle(data,3);
+						if (item!=null)
+							item.PacketType=(UInt16)(data[5]+(data[6]<<8));
 					}
 					break;
 				}
@@ -656,17 +656,17 @@ namespace LameBT.Layers
 				
 				case 0x1B:	// Max Slots Change
 				{
-					TableItem title=LinkTableFindConnectionHandle(data,2);
-					if (title!=null)
-						title.LmpMaxSlots=data[4];
+					TableItem item=LinkTableFindConnectionHandle(data,2);
+					if (item!=null)
+						item.LmpMaxSlots=data[4];
 					break;
 				}
 				
 				case 0x38:	// Link Supervision Timeout Changed
 				{
-					TableItem title=LinkTableFindConnectionHandle(data,2);
-					if (title!=null)
-						title.LinkSupervisionTimeout=(UInt16)(data[4]+(data[5]<<8));
+					TableItem item=LinkTableFindConnectionHandle(data,2);
+					if (item!=null)
+						item.LinkSupervisionTimeout=(UInt16)(data[4]+(data[5]<<8));
 					break;
 				}
 				

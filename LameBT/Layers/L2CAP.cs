@@ -148,7 +148,7 @@ namespace LameBT.Layers
         private void StateMachine(TableItem item, L2capEvent eventCode, byte[] data)
         {
             lock (item)
-                switch (item.CurrentSate)
+                switch (item.CurrentState)
                 {
                     #region CLOSED
                     case L2capState.CLOSED:
@@ -156,7 +156,7 @@ namespace LameBT.Layers
                         {
                             case L2capEvent.OpenChannel_Req:
                                 {
-                                    item.CurrentSate = L2capState.WAIT_CONNECT_RSP;
+                                    item.CurrentState = L2capState.WAIT_CONNECT_RSP;
                                     lock (LinkTable)
                                     {
                                         LinkTable.Add(item);//Add the new item to connectionTable
@@ -205,19 +205,19 @@ namespace LameBT.Layers
                                     ushort response = (ushort)(data[8] | (data[9] << 8));//Result
                                     if (response == 0)//Success
                                     {
-                                        item.CurrentSate = L2capState.WAIT_CONFIG;
+                                        item.CurrentState = L2capState.WAIT_CONFIG;
                                         item.DestinationChannelID[0] = data[4];
                                         item.DestinationChannelID[1] = data[5];
                                     }
 
                                     if (response == 0x0001)//PendingReserved
                                     {
-                                        item.CurrentSate = L2capState.WAIT_CONNECT_RSP;
+                                        item.CurrentState = L2capState.WAIT_CONNECT_RSP;
                                     }//A refuse message should get from other devices.
 
                                     if (response > 0x0001)//ErrorReserved
                                     {
-                                        item.CurrentSate = L2capState.CLOSED;
+                                        item.CurrentState = L2capState.CLOSED;
                                         lock (LinkTable)
                                         {
                                             LinkTable.Remove(item);//Remove the item from connectionTable
@@ -239,7 +239,7 @@ namespace LameBT.Layers
                         {
                             case L2capEvent.L2CAP_ConfigReq:
                                 {
-                                    item.CurrentSate = L2capState.WAIT_SEND_CONFIG;
+                                    item.CurrentState = L2capState.WAIT_SEND_CONFIG;
 
                                     for (int i = 8; i < data.Length; )
                                     {
@@ -288,7 +288,7 @@ namespace LameBT.Layers
                                 break;
                             case L2capEvent.ConfigureChannel_Req:
                                 {
-                                    item.CurrentSate = L2capState.WAIT_CONFIG_REQ_RSP;
+                                    item.CurrentState = L2capState.WAIT_CONFIG_REQ_RSP;
 
                                     byte[] send = new byte[16];
                                     send[0] = ((byte)(13 - 1)); send[1] = 0;//Length
@@ -317,7 +317,7 @@ namespace LameBT.Layers
                         {
                             case L2capEvent.ConfigureChannel_Req:
                                 {
-                                    item.CurrentSate = L2capState.WAIT_CONFIG_RSP;
+                                    item.CurrentState = L2capState.WAIT_CONFIG_RSP;
 
                                     byte[] send = new byte[16];
                                     send[0] = ((byte)(13 - 1)); send[1] = 0;//Length
@@ -348,7 +348,7 @@ namespace LameBT.Layers
                             case L2capEvent.L2CAP_ConfigReq:
                                 {
 
-                                    item.CurrentSate = L2capState.WAIT_CONFIG_RSP;
+                                    item.CurrentState = L2capState.WAIT_CONFIG_RSP;
 
                                     byte[] send = new byte[14];
 
@@ -365,7 +365,7 @@ namespace LameBT.Layers
                                 }
                                 break;
                             case L2capEvent.L2CAP_ConfigRsp:
-                                item.CurrentSate = L2capState.WAIT_CONFIG_REQ;
+                                item.CurrentState = L2capState.WAIT_CONFIG_REQ;
                                 break;
                             default: break;
                         }
@@ -379,7 +379,7 @@ namespace LameBT.Layers
                             case L2capEvent.L2CAP_ConfigReq:
                                 {
 
-                                    item.CurrentSate = L2capState.OPEN;
+                                    item.CurrentState = L2capState.OPEN;
 
                                     byte[] send = new byte[14];
 
@@ -407,7 +407,7 @@ namespace LameBT.Layers
                         switch (eventCode)
                         {
                             case L2capEvent.L2CAP_ConfigRsp:
-                                item.CurrentSate = L2capState.OPEN;
+                                item.CurrentState = L2capState.OPEN;
                                 Connecting.Set();
                                 break;
                             default: break;
@@ -438,24 +438,24 @@ namespace LameBT.Layers
                                 {
                                     break;
                                 }
-                                byte[] change = new byte[payloadLength];
-                                for (int i = 0; i < change.Length; i++)
+                                byte[] payload = new byte[payloadLength];
+                                for (int i = 0; i < payload.Length; i++)
                                 {
-                                    change[i] = data[i + 4];
+                                    payload[i] = data[i + 4];
                                 }
                                 if (item.PSM[0] == 0x01 && item.PSM[1] == 0x00)
                                 {
-                                    OnSdpDataReceived(item.btd, item.SourceChannelID, change);
+                                    OnSdpDataReceived(item.btd, item.SourceChannelID, payload);
                                 }
 
                                 if (item.PSM[0] == 0x03 && item.PSM[1] == 0x00)
                                 {
-                                    OnRfcommDataReceived(item.btd, item.SourceChannelID, change);
+                                    OnRfcommDataReceived(item.btd, item.SourceChannelID, payload);
                                 }
                                 break;
                             //-----Actions about disconnect request-----//
                             case L2capEvent.L2CAP_DisconnectReq:
-                                item.CurrentSate = L2capState.CLOSED;
+                                item.CurrentState = L2capState.CLOSED;
 
                                 byte[] disconnectResponseOnA = new byte[12];
                                 disconnectResponseOnA[0] = ((byte)(9 - 1)); disconnectResponseOnA[1] = 0;//Length
@@ -488,7 +488,7 @@ namespace LameBT.Layers
                                 break;
                             //-----Actions about close request-----//
                             case L2capEvent.CloseChannel_Req:
-                                item.CurrentSate = L2capState.WAIT_DISCONNECT;
+                                item.CurrentState = L2capState.WAIT_DISCONNECT;
 
                                 byte[] disconnectRequestFromA = new byte[12];
                                 disconnectRequestFromA[0] = ((byte)(9 - 1)); disconnectRequestFromA[1] = 0;//Length
@@ -514,7 +514,7 @@ namespace LameBT.Layers
                         switch (eventCode)
                         {
                             case L2capEvent.L2CAP_DisconnectReq:
-                                item.CurrentSate = L2capState.CLOSED;
+                                item.CurrentState = L2capState.CLOSED;
 
                                 byte[] disconnectResponseOnB = new byte[12];
                                 disconnectResponseOnB[0] = ((byte)(9 - 1)); disconnectResponseOnB[1] = 0;//Length
@@ -545,7 +545,7 @@ namespace LameBT.Layers
                                 }
                                 break;
                             case L2capEvent.L2CAP_DisconnectRsp:
-                                item.CurrentSate = L2capState.CLOSED;
+                                item.CurrentState = L2capState.CLOSED;
                                 lock (LinkTable)
                                 {
                                     LinkTable.Remove(item);//Remove the item from connectionTable
@@ -591,10 +591,10 @@ namespace LameBT.Layers
                 if (aclHandle == null)
                 {
                     //ACL con
-                    int createConnectionRezson = iHCI.CreateConnection(btd, 0xCC18, 0x0000);
-                    if (createConnectionRezson < 0)
+                    int createConnectionResult = iHCI.CreateConnection(btd, 0xCC18, 0x0000);
+                    if (createConnectionResult < 0)
                     {
-                        return createConnectionRezson;
+                        return createConnectionResult;
                     }
                     //等待CONNECTION COMPLETE
                     do
@@ -627,7 +627,7 @@ namespace LameBT.Layers
                     temp.ConnectionHandle[1] = aclHandle[1];
                 }
 
-                //Throuth upông L2CAP state machine.                    
+                //Through the L2CAP state machine.                    
                     StateMachine(temp, L2capEvent.OpenChannel_Req, null);
             }
             if (Connecting.WaitOne((int)timeout, false) == false)
@@ -641,7 +641,7 @@ namespace LameBT.Layers
                         i--;
                         if (i < 0)
                             break;
-                        if (LinkTable[i].btd == temp.btd && LinkTable[i].CurrentSate == L2capState.WAIT_DISCONNECT)
+                        if (LinkTable[i].btd == temp.btd && LinkTable[i].CurrentState == L2capState.WAIT_DISCONNECT)
                         {
                             LinkTable.RemoveAt(i);
                         }
@@ -651,7 +651,7 @@ namespace LameBT.Layers
                 DisconnectAclLink(temp.ConnectionHandle, temp);
                 return -9;//Wait connect response timeout
             }
-            if (temp.CurrentSate != L2capState.OPEN)
+            if (temp.CurrentState != L2capState.OPEN)
             {
                 DisconnectAclLink(temp.ConnectionHandle, temp);
                 return -10;//L2CAP connect failed
@@ -716,8 +716,8 @@ namespace LameBT.Layers
             }
             else
             {
-                byte[] data67 = new byte[2] { data[2], data[3] };
-                TableItem item = LinkTableFindSourceCID(data67, 0);
+                byte[] channelID = new byte[2] { data[2], data[3] };
+                TableItem item = LinkTableFindSourceCID(channelID, 0);
                 if (item != null)
                 {
                     StateMachine(item, L2capEvent.L2CAP_Data, data);
@@ -783,7 +783,7 @@ namespace LameBT.Layers
             }
         }
 //{--------------Layer Library Handlers-------------}
-        private void iHCI_DisconnectionComplete(BthDevice btd, byte rezson)
+        private void iHCI_DisconnectionComplete(BthDevice btd, byte reason)
         {
             lock (LinkTable)
             {
@@ -835,7 +835,7 @@ namespace LameBT.Layers
             public byte[] PSM = new byte[2];
             public byte[] MTU = new byte[2];
             public byte[] ConnectionHandle = new byte[2];
-            public L2capState CurrentSate = L2capState.CLOSED;
+            public L2capState CurrentState = L2capState.CLOSED;
         }
 #endregion
             

@@ -30,7 +30,7 @@ namespace LameBT.Layers
         /// </summary>
         const int BufferSize = 4662;
         BthEventDelegates.RfcommLinkRemovedHandler RfcommLinkRemovedEvent;
-        private byte ConnectingTimeoutFlag = 0;
+        private byte ConnectingRefusedFlag = 0;
         /// <summary>
         /// The accessors are synchronized, so adding and removing handlers lock on this instance.
         /// </summary>
@@ -81,11 +81,11 @@ namespace LameBT.Layers
             public Semaphore LocalCredits = new Semaphore(0, 255);
             public int RemoteCredits = MaxRemoteCredits;
             public byte[] Buffer = new byte[BufferSize];
-            public byte SendingTimeoutFlag = 0;
+            public byte SendingClosedFlag = 0;
             public int P_Reader = 0;
             public int P_Writer = 0;
             public bool LastOpIsRead = true;
-            public byte ReceivingTimeoutFlag = 0;
+            public byte ReceivingClosedFlag = 0;
             public ManualResetEvent WaitForData = new ManualResetEvent(false);
             public RfcommState CurrentState = RfcommState.CLOSED;
             public int LifeCounter = 5;
@@ -323,9 +323,9 @@ namespace LameBT.Layers
                                 iL2CAP.SendData(item.SourceChannelID, send);
                                 // The flags are written before each wake-up, so a woken Recv or
                                 // SendData returns -11 rather than reading a closed channel.
-                                item.ReceivingTimeoutFlag = 1;
+                                item.ReceivingClosedFlag = 1;
                                 item.WaitForData.Set();
-                                item.SendingTimeoutFlag = 1;
+                                item.SendingClosedFlag = 1;
 
                                 try
                                 {
@@ -386,9 +386,9 @@ namespace LameBT.Layers
                                 break;
                             case RfcommEvent.UA:
                                 item.CurrentState = RfcommState.CLOSED;
-                                item.ReceivingTimeoutFlag = 1;
+                                item.ReceivingClosedFlag = 1;
                                 item.WaitForData.Set();
-                                item.SendingTimeoutFlag = 1;
+                                item.SendingClosedFlag = 1;
 
                                 try
                                 {
@@ -416,9 +416,9 @@ namespace LameBT.Layers
                                 send[3] = FCS(payload);
                                 payload.CopyTo(send, 0);
                                 iL2CAP.SendData(item.SourceChannelID, send);
-                                item.ReceivingTimeoutFlag = 1;
+                                item.ReceivingClosedFlag = 1;
                                 item.WaitForData.Set();
-                                item.SendingTimeoutFlag = 1;
+                                item.SendingClosedFlag = 1;
 
                                 try
                                 {
@@ -581,11 +581,11 @@ namespace LameBT.Layers
                             case RfcommEvent.DM:
                                 item.CurrentState = RfcommState.OPEN;
                                 // The DM refuses the channel being opened only if its address
-                                // matches that channel. ConnectingTimeoutFlag then makes Connect
+                                // matches that channel. ConnectingRefusedFlag then makes Connect
                                 // return -20 instead of -12.
                                 if ((data[0] >> 3) == item.CurrentUserChannel.ChannelNumber)
                                 {
-                                    ConnectingTimeoutFlag = 1;
+                                    ConnectingRefusedFlag = 1;
                                     ConnectingUC.Set();
                                     lock (UserChannelTable)
                                     {
@@ -930,7 +930,7 @@ namespace LameBT.Layers
             }
         }
 
-        UserChannelItem UserChannelTableFindSCidCN(byte[] sourceChannelID, byte channeNumber)
+        UserChannelItem UserChannelTableFindSCidCN(byte[] sourceChannelID, byte channelNumber)
         {
             lock (UserChannelTable)
             {
@@ -938,7 +938,7 @@ namespace LameBT.Layers
                 {
                     return ((sourceChannelID[0] == item.SourceChannelID[0]) &&
                             (sourceChannelID[1] == item.SourceChannelID[1]) &&
-                            (channeNumber == item.ChannelNumber));
+                            (channelNumber == item.ChannelNumber));
                 });
             }
         }
@@ -991,15 +991,15 @@ namespace LameBT.Layers
         /// refused by DM, -12 on timeout, or the negative L2CAP result. Only one Connect at a time
         /// can use the shared ConnectingUC event.
         /// </summary>
-        public int Connect(BthDevice btd, byte channelNubmer)
+        public int Connect(BthDevice btd, byte channelNumber)
         {
             // Both the flag and the event are cleared first, so a result left over from an earlier
             // attempt is not read.
-            ConnectingTimeoutFlag = 0;
+            ConnectingRefusedFlag = 0;
             ConnectingUC.Reset();
             UserChannelItem newitem = new UserChannelItem();
             newitem.btd = btd;
-            newitem.ChannelNumber = channelNubmer;
+            newitem.ChannelNumber = channelNumber;
 
             ControlChannelItem ccitem = null;
             lock (ControlChannelTable)
@@ -1045,7 +1045,7 @@ namespace LameBT.Layers
             }
             else
             {
-                if (ConnectingTimeoutFlag == 1)
+                if (ConnectingRefusedFlag == 1)
                 {
                     return -20;
                 }
@@ -1136,7 +1136,7 @@ namespace LameBT.Layers
             {
                 // Cleared before waiting. The close and link-lost paths set it to 1 and release
                 // one credit, so a sender woken that way can tell it from a real credit.
-                item.SendingTimeoutFlag = 0;
+                item.SendingClosedFlag = 0;
                 // Each outgoing frame uses one credit granted by the remote side. The call blocks
                 // for up to 10 seconds and returns -12 if none arrives.
                 if (!(item.LocalCredits.WaitOne((int)(timeout), false)))
@@ -1145,7 +1145,7 @@ namespace LameBT.Layers
                 }
                 // The wake-up came from a channel close rather than a credit, so the channel is
                 // gone.
-                if (item.SendingTimeoutFlag == 1)
+                if (item.SendingClosedFlag == 1)
                 {
                     return -11;
                 }
@@ -1320,7 +1320,7 @@ namespace LameBT.Layers
             {
                 int i;
                 int toReceiveLength=0;
-                item.ReceivingTimeoutFlag = 0;
+                item.ReceivingClosedFlag = 0;
                 // The call waits only when the ring is empty. Reader == writer after a read means
                 // empty; after a write it means full.
                 if ((item.P_Reader == item.P_Writer) && (item.LastOpIsRead == true))
@@ -1332,7 +1332,7 @@ namespace LameBT.Layers
                         item.WaitForData.Reset();
                         return -12;
                     }
-                    if (item.ReceivingTimeoutFlag == 1)
+                    if (item.ReceivingClosedFlag == 1)
                     {
                         return -11;
                     }
@@ -1443,9 +1443,9 @@ namespace LameBT.Layers
                     {
                         // The flags are set before the wake-ups below, so a blocked Recv or
                         // SendData sees that the channel is gone and returns -11.
-                        UserChannelTable[i].ReceivingTimeoutFlag = 1;
+                        UserChannelTable[i].ReceivingClosedFlag = 1;
                         UserChannelTable[i].WaitForData.Set();
-                        UserChannelTable[i].SendingTimeoutFlag = 1;
+                        UserChannelTable[i].SendingClosedFlag = 1;
                         try
                         {
                             // This single release wakes one sender blocked waiting for a credit. A
