@@ -23,7 +23,7 @@ namespace TestNokiaRelay
             Console.WriteLine("Please input destination RTP port (for sending).");
             SendPort = Convert.ToUInt16(Console.ReadLine());
             Console.WriteLine("Please input destination IP address.");
-            string DestIP = Convert.ToString(Console.ReadLine());
+            string DestIP = Console.ReadLine();
             rtp.AddDestination(provRtp, DestIP, SendPort);
 
             Thread td = new Thread(new ThreadStart(RtpReceivingThread));

@@ -8,7 +8,7 @@ namespace TestRtpServer
         static void Main(string[] args)
         {
             MyRtp mrtp = new MyRtp();
-            int Ret = mrtp.Test(4, 5);
+            mrtp.Test(4, 5);
             IntPtr pMyRtp = mrtp.CreateMyRtp(7000);
             string DestIp = "127.0.0.1";
             mrtp.AddDestination(pMyRtp, DestIp, 7000);

@@ -724,8 +724,7 @@ namespace LameBT.Layers
 			tmp[2]=reason;
 
 			// The item leaves the link table on Disconnection Complete, which reports it
-			int result=HciCommand(0x0006,0x01,tmp);
-			return result;
+			return HciCommand(0x0006,0x01,tmp);
 		}
 
 		public int AcceptConnectionRequest(byte[] bd_addr, byte role)

@@ -58,7 +58,7 @@ namespace LameBT.Layers
         private AutoResetEvent Connecting = new AutoResetEvent(false);
         private object TailLock = new object();
         private const ushort LocalMTU = 1024;
-        private ushort SourceChannelIDPointer = (ushort)0x0040;
+        private ushort SourceChannelIDPointer = 0x0040;
         private ushort SourceChannelIdHat = 0x0040;
         private Stack<ushort> SourceChannelIdPool = new Stack<ushort>();
         private const uint timeout = 10000;
@@ -163,11 +163,11 @@ namespace LameBT.Layers
                                     }
                                     byte[] temp = new byte[12];
 
-                                    temp[0] = ((byte)(9 - 1)); temp[1] = 0;//Length
-                                    temp[2] = ((byte)0x01); temp[3] = 0;//Destinationchannelid Signaling
-                                    temp[4] = ((byte)0x02);//Code
-                                    temp[5] = (byte)Identifier++;//Identifier
-                                    temp[6] = ((byte)0x4); temp[7] = 0;//Length
+                                    temp[0] = 8; temp[1] = 0;//Length
+                                    temp[2] = 0x01; temp[3] = 0;//Destinationchannelid Signaling
+                                    temp[4] = 0x02;//Code
+                                    temp[5] = Identifier++;//Identifier
+                                    temp[6] = 0x04; temp[7] = 0;//Length
                                     temp[8] = item.PSM[0];
                                     temp[9] = item.PSM[1];
                                     if (SourceChannelIdPool.Count == 0)
@@ -273,11 +273,11 @@ namespace LameBT.Layers
 
                                     byte[] send = new byte[14];
 
-                                    send[0] = ((byte)(11 - 1)); send[1] = 0;//Length
-                                    send[2] = (byte)0x01; send[3] = 0;//Destinationchannelid Signaling
-                                    send[4] = (byte)0x05;//Code
+                                    send[0] = 10; send[1] = 0;//Length
+                                    send[2] = 0x01; send[3] = 0;//Destinationchannelid Signaling
+                                    send[4] = 0x05;//Code
                                     send[5] = data[1];//Identifier
-                                    send[6] = ((byte)0x06); send[7] = 0;//Length
+                                    send[6] = 0x06; send[7] = 0;//Length
                                     send[8] = item.DestinationChannelID[0];//Source CID
                                     send[9] = item.DestinationChannelID[1];//Source CID
                                     send[10] = 0x00; send[11] = 0x00;//Flags
@@ -291,18 +291,18 @@ namespace LameBT.Layers
                                     item.CurrentState = L2capState.WAIT_CONFIG_REQ_RSP;
 
                                     byte[] send = new byte[16];
-                                    send[0] = ((byte)(13 - 1)); send[1] = 0;//Length
+                                    send[0] = 12; send[1] = 0;//Length
                                     send[2] = 0x01; send[3] = 0;//Destinationchannelid Signaling
-                                    send[4] = (byte)0x04;//Code
-                                    send[5] = (byte)Identifier++;//Identifier
-                                    send[6] = ((byte)0x08); send[7] = 0;//Length
+                                    send[4] = 0x04;//Code
+                                    send[5] = Identifier++;//Identifier
+                                    send[6] = 0x08; send[7] = 0;//Length
                                     send[8] = item.DestinationChannelID[0];//Destination CID
                                     send[9] = item.DestinationChannelID[1];//Destination CID
                                     send[10] = 0x00; send[11] = 0x00;//Flags
-                                    send[12] = 0x01;//ConfigurationOptions Type
+                                    send[12] = (byte)L2capOption.Mtu;//ConfigurationOptions Type
                                     send[13] = 0x02;
-                                    send[14] = 0x00;//ConfigurationOptions MTU
-                                    send[15] = 0x04;
+                                    send[14] = (byte)(LocalMTU & 0xFF);//ConfigurationOptions MTU
+                                    send[15] = (byte)(LocalMTU >> 8);
                                     iHCI.SendAclData(item.ConnectionHandle, 0x0, send);
                                 }
                                 break;
@@ -320,18 +320,18 @@ namespace LameBT.Layers
                                     item.CurrentState = L2capState.WAIT_CONFIG_RSP;
 
                                     byte[] send = new byte[16];
-                                    send[0] = ((byte)(13 - 1)); send[1] = 0;//Length
+                                    send[0] = 12; send[1] = 0;//Length
                                     send[2] = 0x01; send[3] = 0;//Destinationchannelid Signaling
-                                    send[4] = (byte)0x04;//Code
-                                    send[5] = (byte)Identifier++;//Identifier
-                                    send[6] = ((byte)0x08); send[7] = 0;//Length
+                                    send[4] = 0x04;//Code
+                                    send[5] = Identifier++;//Identifier
+                                    send[6] = 0x08; send[7] = 0;//Length
                                     send[8] = item.DestinationChannelID[0];//Destination CID
                                     send[9] = item.DestinationChannelID[1];//Destination CID
                                     send[10] = 0x00; send[11] = 0x00;//Flags
-                                    send[12] = 0x01;//ConfigurationOptions Type
+                                    send[12] = (byte)L2capOption.Mtu;//ConfigurationOptions Type
                                     send[13] = 0x02;
-                                    send[14] = 0x00;//ConfigurationOptions MTU
-                                    send[15] = 0x04;
+                                    send[14] = (byte)(LocalMTU & 0xFF);//ConfigurationOptions MTU
+                                    send[15] = (byte)(LocalMTU >> 8);
                                     iHCI.SendAclData(item.ConnectionHandle, 0x0, send);
                                 }
                                 break;
@@ -352,11 +352,11 @@ namespace LameBT.Layers
 
                                     byte[] send = new byte[14];
 
-                                    send[0] = ((byte)(11 - 1)); send[1] = 0;//Length
-                                    send[2] = (byte)0x01; send[3] = 0;//Destinationchannelid Signaling
-                                    send[4] = (byte)0x05;//Code
+                                    send[0] = 10; send[1] = 0;//Length
+                                    send[2] = 0x01; send[3] = 0;//Destinationchannelid Signaling
+                                    send[4] = 0x05;//Code
                                     send[5] = data[1];//Identifier
-                                    send[6] = ((byte)0x06); send[7] = 0;//Length
+                                    send[6] = 0x06; send[7] = 0;//Length
                                     send[8] = item.DestinationChannelID[0];//Source CID
                                     send[9] = item.DestinationChannelID[1];//Source CID
                                     send[10] = 0x00; send[11] = 0x00;//Flags
@@ -383,11 +383,11 @@ namespace LameBT.Layers
 
                                     byte[] send = new byte[14];
 
-                                    send[0] = ((byte)(11 - 1)); send[1] = 0;//Length
-                                    send[2] = (byte)0x01; send[3] = 0;//Destinationchannelid Signaling
-                                    send[4] = (byte)0x05;//Code
+                                    send[0] = 10; send[1] = 0;//Length
+                                    send[2] = 0x01; send[3] = 0;//Destinationchannelid Signaling
+                                    send[4] = 0x05;//Code
                                     send[5] = data[1];//Identifier
-                                    send[6] = ((byte)0x06); send[7] = 0;//Length
+                                    send[6] = 0x06; send[7] = 0;//Length
                                     send[8] = item.DestinationChannelID[0];//Source CID
                                     send[9] = item.DestinationChannelID[1];//Source CID
                                     send[10] = 0x00; send[11] = 0x00;//Flags
@@ -458,11 +458,11 @@ namespace LameBT.Layers
                                 item.CurrentState = L2capState.CLOSED;
 
                                 byte[] disconnectResponseOnA = new byte[12];
-                                disconnectResponseOnA[0] = ((byte)(9 - 1)); disconnectResponseOnA[1] = 0;//Length
-                                disconnectResponseOnA[2] = (byte)0x01; disconnectResponseOnA[3] = 0;//Destinationchannelid Signaling
-                                disconnectResponseOnA[4] = (byte)0x07;//Code
+                                disconnectResponseOnA[0] = 8; disconnectResponseOnA[1] = 0;//Length
+                                disconnectResponseOnA[2] = 0x01; disconnectResponseOnA[3] = 0;//Destinationchannelid Signaling
+                                disconnectResponseOnA[4] = 0x07;//Code
                                 disconnectResponseOnA[5] = data[1];//Identifier
-                                disconnectResponseOnA[6] = ((byte)0x04); disconnectResponseOnA[7] = 0;//Length
+                                disconnectResponseOnA[6] = 0x04; disconnectResponseOnA[7] = 0;//Length
                                 disconnectResponseOnA[8] = item.SourceChannelID[0];//Destination CID of the request: this side's
                                 disconnectResponseOnA[9] = item.SourceChannelID[1];
                                 disconnectResponseOnA[10] = item.DestinationChannelID[0];//Source CID of the request: the remote's
@@ -491,11 +491,11 @@ namespace LameBT.Layers
                                 item.CurrentState = L2capState.WAIT_DISCONNECT;
 
                                 byte[] disconnectRequestFromA = new byte[12];
-                                disconnectRequestFromA[0] = ((byte)(9 - 1)); disconnectRequestFromA[1] = 0;//Length
-                                disconnectRequestFromA[2] = (byte)0x01; disconnectRequestFromA[3] = 0;//Destinationchannelid Signaling
-                                disconnectRequestFromA[4] = (byte)0x06;//Code
-                                disconnectRequestFromA[5] = (byte)Identifier++;//Identifier
-                                disconnectRequestFromA[6] = ((byte)0x04); disconnectRequestFromA[7] = 0;//Length
+                                disconnectRequestFromA[0] = 8; disconnectRequestFromA[1] = 0;//Length
+                                disconnectRequestFromA[2] = 0x01; disconnectRequestFromA[3] = 0;//Destinationchannelid Signaling
+                                disconnectRequestFromA[4] = 0x06;//Code
+                                disconnectRequestFromA[5] = Identifier++;//Identifier
+                                disconnectRequestFromA[6] = 0x04; disconnectRequestFromA[7] = 0;//Length
                                 disconnectRequestFromA[8] = item.DestinationChannelID[0];
                                 disconnectRequestFromA[9] = item.DestinationChannelID[1];
                                 disconnectRequestFromA[10] = item.SourceChannelID[0];
@@ -517,11 +517,11 @@ namespace LameBT.Layers
                                 item.CurrentState = L2capState.CLOSED;
 
                                 byte[] disconnectResponseOnB = new byte[12];
-                                disconnectResponseOnB[0] = ((byte)(9 - 1)); disconnectResponseOnB[1] = 0;//Length
-                                disconnectResponseOnB[2] = (byte)0x01; disconnectResponseOnB[3] = 0;//Destinationchannelid Signaling
-                                disconnectResponseOnB[4] = (byte)0x07;//Code
+                                disconnectResponseOnB[0] = 8; disconnectResponseOnB[1] = 0;//Length
+                                disconnectResponseOnB[2] = 0x01; disconnectResponseOnB[3] = 0;//Destinationchannelid Signaling
+                                disconnectResponseOnB[4] = 0x07;//Code
                                 disconnectResponseOnB[5] = data[1];//Identifier
-                                disconnectResponseOnB[6] = ((byte)0x04); disconnectResponseOnB[7] = 0;//Length
+                                disconnectResponseOnB[6] = 0x04; disconnectResponseOnB[7] = 0;//Length
                                 disconnectResponseOnB[8] = item.SourceChannelID[0];//Destination CID of the request: this side's
                                 disconnectResponseOnB[9] = item.SourceChannelID[1];
                                 disconnectResponseOnB[10] = item.DestinationChannelID[0];//Source CID of the request: the remote's
@@ -768,11 +768,11 @@ namespace LameBT.Layers
                     break;
                 case 0x0A:
                     byte[] rejectFromA = new byte[12];
-                    rejectFromA[0] = ((byte)(9 - 1)); rejectFromA[1] = 0;//Length
-                    rejectFromA[2] = (byte)0x01; rejectFromA[3] = 0;//Destinationchannelid Signaling
-                    rejectFromA[4] = (byte)0x0B;//Code
+                    rejectFromA[0] = 8; rejectFromA[1] = 0;//Length
+                    rejectFromA[2] = 0x01; rejectFromA[3] = 0;//Destinationchannelid Signaling
+                    rejectFromA[4] = 0x0B;//Code
                     rejectFromA[5] = data[1];//Identifier
-                    rejectFromA[6] = ((byte)0x04); rejectFromA[7] = 0;//Length
+                    rejectFromA[6] = 0x04; rejectFromA[7] = 0;//Length
                     rejectFromA[8] = data[4];
                     rejectFromA[9] = data[5];
                     rejectFromA[10] = 0x01; rejectFromA[11] = 0x00;

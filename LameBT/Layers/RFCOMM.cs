@@ -1230,8 +1230,7 @@ namespace LameBT.Layers
                     // The two header bytes are copied in last, over indexes 0 and 1, which were
                     // left empty when the frame was sized.
                     payload.CopyTo(sendmessage, 0);
-                    int result = iL2CAP.SendData(item.SourceChannelID, sendmessage);
-                    return result;
+                    return iL2CAP.SendData(item.SourceChannelID, sendmessage);
                 }//end special credits packet
                 else
                 {
@@ -1258,8 +1257,7 @@ namespace LameBT.Layers
                     }//end length >= 127
                     sendmessage[sendmessage.Length - 1] = FCS(payload);
                     payload.CopyTo(sendmessage, 0);
-                    int result = iL2CAP.SendData(item.SourceChannelID, sendmessage);
-                    return result;
+                    return iL2CAP.SendData(item.SourceChannelID, sendmessage);
                 }
             }
             else
@@ -1805,8 +1803,7 @@ namespace LameBT.Layers
             // The result is the ones' complement of the final running value, since 0xFF minus x
             // flips every bit of x. The receiver compares this byte against its own calculation
             // over the same header bytes.
-            runningValue = (byte)(0xFF - runningValue);
-            return runningValue;
+            return (byte)(0xFF - runningValue);
         }
 
     }
